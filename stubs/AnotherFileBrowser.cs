@@ -23,6 +23,8 @@ namespace AnotherFileBrowser.Windows
                 filepath(answer(browserProperties));
                 return;
             }
+            // The engine's main thread keeps its own SynchronizationContext.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             using (var dialog = new OpenFileDialog { Filter = browserProperties.filter, FilterIndex = browserProperties.filterIndex })
             {
                 if (dialog.ShowDialog() == DialogResult.OK)

@@ -241,6 +241,8 @@ namespace UnityEngine
         public static void Frame()
         {
             Thread.Sleep(10);
+            // Answers the window system, as the clipboard on X11 needs.
+            System.Windows.Forms.Application.DoEvents();
             Time.deltaTime = (float)(clock.Elapsed.TotalSeconds - lastFrame);
             lastFrame = clock.Elapsed.TotalSeconds;
             while (mainThread.posted.TryDequeue(out Action work))
