@@ -234,16 +234,15 @@ public class FileManager : MonoBehaviour
 
     /// <summary>
     /// The title is filled right away, but the preview appears only after the download finishes;
-    /// activeItem is set last, so an update started before then uses the previously active item.
+    /// activeItem is set first, so an update started before then goes to this item.
     /// </summary>
     public async void LoadItemInfo(Item itemInfo)
     {
         ToggleMenus(UpdateItemMenu);
 
+        activeItem = itemInfo.Id;
         updateFileName.text = itemInfo.Title;
         updateRawImage.texture = await GetRemoteTexture(itemInfo.PreviewImageUrl);
-
-        activeItem = itemInfo.Id;
     }
 
     /// <summary>
@@ -513,8 +512,8 @@ public class FileManager : MonoBehaviour
         }
     }
     /// <summary>
-    /// Only one field is sent per update; UpdateItem has already rejected the case where both
-    /// toggles are off, and when both are on no branch here runs.
+    /// Sends the new name, the new preview or both; UpdateItem has already rejected the case where
+    /// both toggles are off.
     /// </summary>
     public async void UpdateFile()
     {
@@ -529,6 +528,14 @@ public class FileManager : MonoBehaviour
         else if (!updateName && updateImage)
         {
             var result = await new Editor(activeItem)
+            .WithPreviewFile(path)
+            .SubmitAsync(new ProgressClass(true));
+        }
+        // Update name and preview image
+        else
+        {
+            var result = await new Editor(activeItem)
+            .WithTitle(updateFileName.textComponent.text)
             .WithPreviewFile(path)
             .SubmitAsync(new ProgressClass(true));
         }
