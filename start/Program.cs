@@ -1,8 +1,5 @@
-// The start: does Unity's part for FileManager on the engine stand-in. It builds the scene in code,
-// calls Awake, runs the frame loop until Exit, prints the screen whenever it changes and takes
-// typed commands, one a line:
-//   click LABEL [N]   clicks the Nth (default 1st) shown button with that label or name
-//   type FIELD TEXT   types the text into the shown input field of that name
+// The start: does Unity's part for FileManager on the engine stand-in. It builds the scene, runs
+// the frames until Exit, prints the screen whenever it changes and takes typed commands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,9 +80,7 @@ public static class Scene
         fm.titleMessage = Add(fm.errorPanel, "Title").AddComponent<Text>();
         fm.notificationMessage = Add(fm.errorPanel, "Message").AddComponent<Text>();
 
-        GameObject processing = Add(root, "Processing");
-        Add(processing, "Message").AddComponent<Text>().text = "Talking to Steam...";
-        fm.processingPanel = processing.AddComponent<CanvasGroup>();
+        fm.processingPanel = Add(root, "Processing").AddComponent<CanvasGroup>();
         fm.processingPanel.alpha = 0;
         fm.processingPanel.blocksRaycasts = false;
         return fm;
@@ -182,29 +177,15 @@ public static class Scene
         return screen.ToString();
     }
 
-    /// <summary>Clicks the Nth shown button with that label or name; the processing panel blocks clicks.</summary>
+    /// <summary>Clicks the Nth shown button with that label or name.</summary>
     public static void Click(string label, int number = 1)
     {
-        if (FileManager.Instance.processingPanel.blocksRaycasts)
-        {
-            throw new ArgumentException("The processing panel blocks clicks.");
-        }
-        Button button = Shown(root, 0).Select(shown => shown.Key.GetComponent<Button>()).Where(found => found != null && (Label(found) == label || found.gameObject.name == label)).ElementAtOrDefault(number - 1);
-        if (button == null)
-        {
-            throw new ArgumentException($"No button {label} {number} is shown.");
-        }
-        button.onClick.Invoke();
+        Shown(root, 0).Select(shown => shown.Key.GetComponent<Button>()).Where(found => found != null && (Label(found) == label || found.gameObject.name == label)).ElementAt(number - 1).onClick.Invoke();
     }
 
     public static void Type(string name, string text)
     {
-        InputField field = Shown(root, 0).Select(shown => shown.Key.GetComponent<InputField>()).FirstOrDefault(found => found != null && found.gameObject.name == name);
-        if (field == null)
-        {
-            throw new ArgumentException($"No input field {name} is shown.");
-        }
-        field.text = text;
+        Shown(root, 0).Select(shown => shown.Key.GetComponent<InputField>()).Where(found => found != null && found.gameObject.name == name).ElementAt(0).text = text;
     }
 
     public static void Command(string line)
@@ -226,9 +207,9 @@ public static class Scene
                 Console.WriteLine("Commands: click LABEL [N], type FIELD TEXT");
             }
         }
-        catch (ArgumentException ex)
+        catch (ArgumentOutOfRangeException)
         {
-            Console.WriteLine(ex.Message);
+            Console.WriteLine("That is not shown.");
         }
     }
 }

@@ -22,12 +22,12 @@ namespace Steamworks
         /// <summary>Succeeds when STEAM_WORKSHOP_FOLDER names a folder, as the real one when Steam runs.</summary>
         public static void Init(uint appid, bool asyncCallbacks = true)
         {
-            string folder = Environment.GetEnvironmentVariable("STEAM_WORKSHOP_FOLDER");
-            if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+            workshop = Environment.GetEnvironmentVariable("STEAM_WORKSHOP_FOLDER");
+            if (!Directory.Exists(workshop))
             {
+                workshop = null;
                 throw new Exception("Steam is not running.");
             }
-            workshop = folder;
         }
 
         public static void Shutdown() => workshop = null;
@@ -112,41 +112,23 @@ namespace Steamworks.Ugc
 
         private PublishedFileId Store(string workshop)
         {
-            Dictionary<string, string> info;
-            ulong fileId;
-            if (id == null)
-            {
-                fileId = Directory.GetDirectories(workshop).Select(dir => ulong.Parse(Path.GetFileName(dir))).DefaultIfEmpty(0UL).Max() + 1;
-                Directory.CreateDirectory(Path.Combine(workshop, fileId.ToString()));
-                info = new Dictionary<string, string> { { "owner", SteamClient.SteamId.Value.ToString() }, { "created", DateTime.UtcNow.Ticks.ToString() } };
-            }
-            else
-            {
-                fileId = id.Value.Value;
-                info = Item.ReadInfo(Path.Combine(workshop, fileId.ToString()));
-            }
-            string folder = Path.Combine(workshop, fileId.ToString());
+            ulong fileId = id?.Value ?? Directory.GetDirectories(workshop).Select(dir => ulong.Parse(Path.GetFileName(dir))).DefaultIfEmpty(0UL).Max() + 1;
+            string folder = Directory.CreateDirectory(Path.Combine(workshop, fileId.ToString())).FullName;
+            Dictionary<string, string> info = id == null ? new Dictionary<string, string> { { "owner", SteamClient.SteamId.Value.ToString() }, { "created", DateTime.UtcNow.Ticks.ToString() } } : Item.ReadInfo(folder);
             foreach (var change in changes)
             {
                 info[change.Key] = change.Value;
             }
             if (previewFile != null)
             {
-                info["preview"] = "preview" + Path.GetExtension(previewFile);
-                File.Copy(previewFile, Path.Combine(folder, info["preview"]), true);
+                File.Copy(previewFile, Path.Combine(folder, "preview"), true);
             }
             if (contentFolder != null)
             {
-                string content = Path.Combine(folder, "content");
-                if (Directory.Exists(content))
+                string content = Directory.CreateDirectory(Path.Combine(folder, "content")).FullName;
+                foreach (string file in Directory.GetFiles(contentFolder))
                 {
-                    Directory.Delete(content, true);
-                }
-                foreach (string file in Directory.GetFiles(contentFolder, "*", SearchOption.AllDirectories))
-                {
-                    string copy = Path.Combine(content, file.Substring(contentFolder.Length).TrimStart('/', '\\'));
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
+                    File.Copy(file, Path.Combine(content, Path.GetFileName(file)), true);
                 }
             }
             File.WriteAllLines(Path.Combine(folder, "item.txt"), info.Select(pair => pair.Key + "=" + pair.Value));
@@ -161,7 +143,7 @@ namespace Steamworks.Ugc
 
         public PublishedFileId Id => new PublishedFileId { Value = ulong.Parse(Path.GetFileName(folder)) };
         public string Title => info.TryGetValue("title", out string title) ? title : string.Empty;
-        public string PreviewImageUrl => info.ContainsKey("preview") ? "file://" + Path.GetFullPath(Path.Combine(folder, info["preview"])) : string.Empty;
+        public string PreviewImageUrl => File.Exists(Path.Combine(folder, "preview")) ? "file://" + Path.Combine(folder, "preview") : string.Empty;
 
         internal static Dictionary<string, string> ReadInfo(string folder)
         {

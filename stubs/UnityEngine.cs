@@ -22,10 +22,7 @@ namespace UnityEngine
 
         public static implicit operator bool(Object obj) => obj != null && !obj.destroyed;
 
-        /// <summary>
-        /// Clones a GameObject with its components and children under the parent; a cloned Button
-        /// gets an onClick of its own.
-        /// </summary>
+        /// <summary>Clones a GameObject with its components and children; a cloned Button gets an onClick of its own.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
             GameObject copy = new GameObject(original.name);
@@ -97,7 +94,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        public Transform parent { get; private set; }
+        private Transform parent;
         public readonly List<Transform> children = new List<Transform>();
 
         public void SetParent(Transform newParent)
@@ -128,18 +125,18 @@ namespace UnityEngine
     {
         public float r, g, b, a;
 
-        public Color(float r, float g, float b, float a = 1)
+        public Color(float r, float g, float b)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            this.a = a;
+            a = 1;
         }
 
         public static Color green => new Color(0, 1, 0);
         public static Color red => new Color(1, 0, 0);
 
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public class HeaderAttribute : Attribute
@@ -192,10 +189,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// The stand-in's frame loop. Begin makes the calling thread the main thread; each frame runs
-    /// the work posted to it, then resumes the coroutines that are due.
-    /// </summary>
+    /// <summary>Begin makes the calling thread the main thread; each frame runs the work posted to it, then the coroutines due.</summary>
     public static class FrameLoop
     {
         private class MainThread : SynchronizationContext
@@ -208,7 +202,7 @@ namespace UnityEngine
         private static MainThread mainThread;
         private static List<KeyValuePair<IEnumerator, double>> coroutines;
         private static readonly Stopwatch clock = Stopwatch.StartNew();
-        private static double lastFrame;
+        internal static double lastFrame;
         internal static List<MonoBehaviour> behaviours;
         internal static bool quit;
 
@@ -366,7 +360,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             download = Fetch(url);
-            return new UnityWebRequestAsyncOperation { request = this };
+            return new UnityWebRequestAsyncOperation { request = this, sent = FrameLoop.lastFrame };
         }
 
         public void Dispose() { }
@@ -375,8 +369,10 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation
     {
         internal UnityWebRequest request;
+        internal double sent;
 
-        public bool isDone => request.download.IsCompleted;
+        /// <summary>As in Unity, a request is seen done in a frame after the one that sent it.</summary>
+        public bool isDone => request.download.IsCompleted && FrameLoop.lastFrame > sent;
     }
 
     public static class UnityWebRequestTexture
