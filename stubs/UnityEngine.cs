@@ -237,8 +237,9 @@ namespace UnityEngine
             Thread.Sleep(10);
             // Answers the window system, as the clipboard on X11 needs.
             System.Windows.Forms.Application.DoEvents();
-            Time.deltaTime = (float)(clock.Elapsed.TotalSeconds - lastFrame);
-            lastFrame = clock.Elapsed.TotalSeconds;
+            double now = clock.Elapsed.TotalSeconds;
+            Time.deltaTime = (float)(now - lastFrame);
+            lastFrame = now;
             while (mainThread.posted.TryDequeue(out Action work))
             {
                 Log(work);
