@@ -35,7 +35,7 @@ public class FileManager : MonoBehaviour
 
     [Header("Add Item Menu")]
     public GameObject AddMenu;
-    public Text addFileName;
+    public InputField addFileName;
     public Text addPathText;
     public RawImage addImage;
     public bool addOpenBrowser = true;
@@ -521,7 +521,7 @@ public class FileManager : MonoBehaviour
         if (updateName && !updateImage)
         {
             var result = await new Editor(activeItem)
-            .WithTitle(updateFileName.textComponent.text)
+            .WithTitle(updateFileName.text)
             .SubmitAsync(new ProgressClass(true));
         }
         // Update preview image only
@@ -535,7 +535,7 @@ public class FileManager : MonoBehaviour
         else
         {
             var result = await new Editor(activeItem)
-            .WithTitle(updateFileName.textComponent.text)
+            .WithTitle(updateFileName.text)
             .WithPreviewFile(path)
             .SubmitAsync(new ProgressClass(true));
         }

@@ -39,7 +39,7 @@ public static class Scene
         AddButton(fm.MainMenu, "Exit", fm.ExitTool);
 
         fm.AddMenu = Add(root, "AddMenu");
-        fm.addFileName = AddField(fm.AddMenu, "Name").textComponent;
+        fm.addFileName = AddField(fm.AddMenu, "Name");
         fm.addPathText = Add(fm.AddMenu, "Path").AddComponent<Text>();
         fm.addImage = Add(fm.AddMenu, "Image").AddComponent<RawImage>();
         AddButton(fm.AddMenu, "Browse", () => fm.ShowExplorer(false));
