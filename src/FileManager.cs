@@ -333,8 +333,8 @@ public class FileManager : MonoBehaviour
         props.filter = "Image files (*.png) | *.png";
         props.filterIndex = 0;
 
-        // The file browser hands back the chosen path, which becomes the shared path used by both
-        // the add and update menus.
+        // The file browser hands back the chosen path, which the menu it was picked in shows and
+        // later sends.
         new FileBrowser().OpenFileBrowser(props, path =>
         {
             UpdateInfoAddItem(path, updateMenu);
@@ -342,8 +342,8 @@ public class FileManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The chosen path is stored in the shared field, so picking a file in one menu also sets the
-    /// file the other menu will use.
+    /// The chosen path is stored in the shared field; SubmitItem and UpdateItem set it back to their
+    /// own menu's path, so a file picked in one menu is never sent by the other.
     /// </summary>
     void UpdateInfoAddItem(string newPath, bool updateMenu)
     {
@@ -573,6 +573,7 @@ public class FileManager : MonoBehaviour
         if (updateImage)
         {
             // Checks the path field to make sure it isnt empty to avoid crash!
+            path = updateFilePath.text;
             if (string.IsNullOrEmpty(path))
             {
                 StartCoroutine(ShowNotification("ERROR!", "You must select an image to upload!"));
@@ -606,6 +607,7 @@ public class FileManager : MonoBehaviour
         }
 
         // Checks the path field to make sure it isnt empty to avoid crash!
+        path = addPathText.text;
         if (string.IsNullOrEmpty(path))
         {
             StartCoroutine(ShowNotification("ERROR!", "You must select an image to upload!"));

@@ -198,6 +198,10 @@ public class FileManagerTests
             Upload("Second", red);
             Start();
             Until(() => Listed().Length == 2);
+            // An image picked in the other menu is not sent.
+            Scene.Click("Add Item");
+            Choose(blue);
+            Scene.Click("Back");
             Scene.Click("Update Item");
             Scene.Click("Second");
             Until(() => Data(fm.updateRawImage) != null);
