@@ -420,6 +420,7 @@ public class FileManager : MonoBehaviour
                     // Lets add a click event to the button that will load the item info
                     workButton.GetComponent<Button>().onClick.AddListener(() => LoadItemInfo(entry));
                 }
+                terribleScoping.Value.Dispose();
             }
         }
     }

@@ -151,9 +151,12 @@ namespace Steamworks.Ugc
         }
     }
 
-    public struct ResultPage
+    public struct ResultPage : IDisposable
     {
         public IEnumerable<Item> Entries;
+
+        /// <summary>The stand-in keeps no query handle, so there is nothing to release.</summary>
+        public void Dispose() { }
     }
 
     public struct Query
