@@ -397,20 +397,20 @@ public class FileManager : MonoBehaviour
     {
         ClearOldTransforms();
 
-        ResultPage? terribleScoping;
+        ResultPage? page;
         
         var q = Query.All
             .WhereUserPublished(SteamClient.SteamId)
             .SortByCreationDate();
 
-        terribleScoping = null;
+        page = null;
         // Page numbers start at 1 and the loop stops at 19, so at most 19 pages are read.
         for (int i = 1; i < 20; i++)
         {
-            terribleScoping = await q.GetPageAsync(i);
-            if (terribleScoping != null)
+            page = await q.GetPageAsync(i);
+            if (page != null)
             {
-                foreach (var entry in terribleScoping.Value.Entries)
+                foreach (var entry in page.Value.Entries)
                 {
                     workButton = Instantiate(WorkshopItem, WorkshopContent);
                     workshopItems.Add(workButton);
@@ -420,7 +420,7 @@ public class FileManager : MonoBehaviour
                     // Lets add a click event to the button that will load the item info
                     workButton.GetComponent<Button>().onClick.AddListener(() => LoadItemInfo(entry));
                 }
-                terribleScoping.Value.Dispose();
+                page.Value.Dispose();
             }
         }
     }
