@@ -521,21 +521,21 @@ public class FileManager : MonoBehaviour
         // Update name only
         if (updateName && !updateImage)
         {
-            var result = await new Editor(activeItem)
+            await new Editor(activeItem)
             .WithTitle(updateFileName.text)
             .SubmitAsync(new ProgressClass(true));
         }
         // Update preview image only
         else if (!updateName && updateImage)
         {
-            var result = await new Editor(activeItem)
+            await new Editor(activeItem)
             .WithPreviewFile(path)
             .SubmitAsync(new ProgressClass(true));
         }
         // Update name and preview image
         else
         {
-            var result = await new Editor(activeItem)
+            await new Editor(activeItem)
             .WithTitle(updateFileName.text)
             .WithPreviewFile(path)
             .SubmitAsync(new ProgressClass(true));
