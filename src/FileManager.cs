@@ -489,7 +489,7 @@ public class FileManager : MonoBehaviour
         Instance.processingPanel.alpha = 1;
         Instance.processingPanel.blocksRaycasts = true;
 
-        var pText = new ProgressClass();
+        var progress = new ProgressClass();
 
         var result = await Editor.NewCommunityFile
              .WithTitle(addFileName.text)
@@ -499,7 +499,7 @@ public class FileManager : MonoBehaviour
              .WithPreviewFile(path)
              .WithContent(Application.dataPath + "/Workshop/")
              .WithPublicVisibility()
-             .SubmitAsync(pText);
+             .SubmitAsync(progress);
 
         // The new file id is used both to open the item's page and as clipboard text, each only if
         // its toggle is on.
